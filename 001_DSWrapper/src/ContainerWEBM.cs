@@ -1,0 +1,21 @@
+using System;
+
+namespace DSWrapper
+{
+    /// <summary>
+    /// WebM container; the mux mode selects the Matroska or WebM muxer.
+    /// </summary>
+    internal class ContainerWEBM : ContainerType
+    {
+        protected UInt32 m_audBitrate;
+        protected WebmMuxMode m_muxMode;
+
+        internal ContainerWEBM(UInt32 width, UInt32 height, BitrateMode bitrateMode, UInt32 vidBitrate, UInt32 percentQuality,
+            UInt32 fps, Boolean intSubtitles, String intSubtitlesPath, Boolean keepAspectRatio, UInt32 audBitrate, WebmMuxMode muxMode)
+            : base(width, height, bitrateMode, vidBitrate, percentQuality, fps, intSubtitles, intSubtitlesPath, keepAspectRatio)
+        {
+            m_audBitrate = audBitrate;
+            m_muxMode = muxMode;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace DSWrapper
+{
+    /// <summary>
+    /// WMV container; it adds the video subtype and audio bitrate.
+    /// </summary>
+    internal class ContainerWMV : ContainerType
+    {
+        protected UInt32 m_audBitrate;
+        protected WMVideoSubtype m_videoSubtype;
+
+        internal ContainerWMV(UInt32 width, UInt32 height, WMVideoSubtype videoSubtype, UInt32 vidBitrate, UInt32 percentQuality,
+            UInt32 fps, Boolean intSubtitles, String intSubtitlesPath, UInt32 audBitrate)
+            : base(width, height, BitrateMode.CBR, vidBitrate, percentQuality, fps, intSubtitles, intSubtitlesPath, false)
+        {
+            m_audBitrate = audBitrate;
+            m_videoSubtype = videoSubtype;
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Runtime.ExceptionServices;
+using System.Runtime.ConstrainedExecution;
+
+namespace DSWrapper
+{
+    public partial class DSPlayer
+    {
+        /// <summary>
+        /// Lets native faults raised during cleanup reach this method and not end the process
+        /// unhandled.
+        /// </summary>
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(Boolean disposing)
+        {
+            if (disposing)
+            {
+                GC.SuppressFinalize(this);
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+    }
+}
