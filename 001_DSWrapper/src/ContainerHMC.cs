@@ -22,5 +22,32 @@ namespace DSWrapper
             m_scanType = scanType;
             m_container = container;
         }
+
+        /// <summary>
+        /// The audio-only outputs take no video.
+        /// </summary>
+        internal override unsafe Int32 ConfigureContainer(IGraphBuilder* graphBuilder, IPin* videoPin, IPin* audioPin, IPin* subtitlePin, IPin* writerPin)
+        {
+            return ConfigureFilters(graphBuilder, Module1.CLSID_HMCVideoEncoder, Module1.CLSID_HMCAudioEncoder, Module1.CLSID_HMCMuxer,
+                m_container == Container.MPEG4AAC ? null : videoPin, audioPin, subtitlePin, writerPin,
+                ["ScanType", m_scanType], ["Bitrate", m_audBitrate], ["Streamable", m_streamable]);
+        }
+
+        /// <summary>
+        /// Only MPEG2_TS's fallback uses the MPEG2 tag, so it gives a transport stream.
+        /// </summary>
+        internal override unsafe _GUID* GetSubtype(_GUID* pGUID)
+        {
+            switch (m_container)
+            {
+                case Container.AVI: *pGUID = Module1.MEDIASUBTYPE_Avi; break;
+                case Container.MP4: *pGUID = Module1.MEDIASUBTYPE_MP4; break;
+                case Container.FLV: *pGUID = Module1.MEDIASUBTYPE_FLV; break;
+                case Container.MPEG1: *pGUID = Module1.MEDIASUBTYPE_MPEG1System; break;
+                case Container.MPEG2: *pGUID = Module1.MEDIASUBTYPE_MPEG2_TRANSPORT; break;
+                default: *pGUID = Module1.MEDIASUBTYPE_MPEG_ADTS_AAC; break;
+            }
+            return pGUID;
+        }
     }
 }

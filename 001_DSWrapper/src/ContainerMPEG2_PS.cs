@@ -19,5 +19,17 @@ namespace DSWrapper
             m_mpaLayer = mpaLayer;
             m_audBitrate = audBitrate;
         }
+
+        internal override unsafe Int32 ConfigureContainer(IGraphBuilder* graphBuilder, IPin* videoPin, IPin* audioPin, IPin* subtitlePin, IPin* writerPin)
+        {
+            return ConfigureFilters(graphBuilder, Module1.CLSID_MPEG2VideoEncoder, Module1.CLSID_MPEG2AudioEncoder, Module1.CLSID_MPEG2Muxer,
+                videoPin, audioPin, subtitlePin, writerPin, ["ScanType", m_scanType], ["Bitrate", m_audBitrate, "MpaLayer", m_mpaLayer], []);
+        }
+
+        internal override unsafe _GUID* GetSubtype(_GUID* pGUID)
+        {
+            *pGUID = Module1.MEDIASUBTYPE_MPEG2_PROGRAM;
+            return pGUID;
+        }
     }
 }

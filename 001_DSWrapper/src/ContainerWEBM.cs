@@ -17,5 +17,18 @@ namespace DSWrapper
             m_audBitrate = audBitrate;
             m_muxMode = muxMode;
         }
+
+        internal override unsafe Int32 ConfigureContainer(IGraphBuilder* graphBuilder, IPin* videoPin, IPin* audioPin, IPin* subtitlePin, IPin* writerPin)
+        {
+            return ConfigureFilters(graphBuilder, Module1.CLSID_VP8Encoder, Module1.CLSID_VorbisEncoder,
+                m_muxMode == WebmMuxMode.WebmMuxer ? Module1.CLSID_WebmMuxer : Module1.CLSID_MatroskaMuxer,
+                videoPin, audioPin, subtitlePin, writerPin, [], ["Bitrate", m_audBitrate], []);
+        }
+
+        internal override unsafe _GUID* GetSubtype(_GUID* pGUID)
+        {
+            *pGUID = Module1.MEDIASUBTYPE_WebM;
+            return pGUID;
+        }
     }
 }

@@ -24,8 +24,12 @@ namespace DSWrapper
         /// unhandled.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(Boolean disposing)
+        protected virtual unsafe void Dispose(Boolean disposing)
         {
+            Release(m_filterGraph, m_sourceFilter, m_demuxFilter);
+            m_filterGraph = null;
+            m_sourceFilter = null;
+            m_demuxFilter = null;
             if (disposing)
             {
                 GC.SuppressFinalize(this);

@@ -22,5 +22,68 @@ namespace DSWrapper
             m_mediaControl = mediaControl;
             m_stream = stream;
         }
+
+        /// <summary>
+        /// Plays a Stream that holds a media file; DSException when it can't be played.
+        /// </summary>
+        public static unsafe DSPlayer Play(Stream stream)
+        {
+            IFilterGraph* graph = null;
+            IGraphBuilder* graphBuilder = null;
+            IBaseFilter* source = null;
+            IBaseFilter* demux = null;
+            IMediaControl* mediaControl = null;
+            IPin* pin;
+            Int32 hr = Module1.CoCreateInstance(Module1.CLSID_FilterGraph, Module1.IID_IFilterGraph, (void**)&graph);
+            if (hr >= 0)
+                hr = graph->QueryInterface(Module1.IID_IGraphBuilder, (void**)&graphBuilder);
+            if (hr >= 0)
+                hr = Module1.CreateStreamSource(stream, &source);
+            if (hr >= 0)
+                hr = graphBuilder->AddFilter(source, "Source");
+            if (hr >= 0)
+                hr = DSEncoder.AddDemux(graphBuilder, source, &demux);
+            for (Int32 i = 0; hr >= 0 && (pin = DSEncoder.GetPin(demux, _PinDirection.PINDIR_OUTPUT, i)) != null; i++)
+            {
+                AM_MEDIA_TYPE mediaType;
+                IBaseFilter* renderer = null;
+                pin->ConnectionMediaType(&mediaType);
+                Guid major = mediaType.majortype;
+                Module1.FreeMediaType(&mediaType);
+                if (major == Module1.MEDIATYPE_Video || major == Module1.MEDIATYPE_Audio)
+                {
+                    hr = DSEncoder.AddFilter(graphBuilder, major == Module1.MEDIATYPE_Video ? Module1.CLSID_VideoRenderer : Module1.CLSID_DSoundRender, [], &renderer);
+                    if (hr >= 0)
+                        hr = DSEncoder.ConnectPins(graphBuilder, pin, renderer, 0);
+                }
+                if (renderer != null) renderer->Release();
+                pin->Release();
+            }
+            if (hr >= 0)
+                hr = graph->QueryInterface(Module1.IID_IMediaControl, (void**)&mediaControl);
+            if (hr >= 0)
+                hr = mediaControl->Run();
+            if (graphBuilder != null) graphBuilder->Release();
+            DSEncoder.Release(graph, source, demux);
+            if (hr < 0)
+            {
+                if (mediaControl != null) mediaControl->Release();
+                throw new DSException("Unable to play stream", hr);
+            }
+            return new DSPlayer(mediaControl, stream);
+        }
+
+        /// <summary>
+        /// Stops the playback and lets the graph go.
+        /// </summary>
+        unsafe void Stop()
+        {
+            if (m_mediaControl != null)
+            {
+                m_mediaControl->Stop();
+                m_mediaControl->Release();
+                m_mediaControl = null;
+            }
+        }
     }
 }

@@ -13,6 +13,7 @@ namespace DSWrapper
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(Boolean disposing)
         {
+            Stop();
             if (disposing)
             {
                 GC.SuppressFinalize(this);

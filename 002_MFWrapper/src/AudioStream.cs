@@ -12,8 +12,7 @@ namespace MFWrapper
     }
 
     /// <summary>
-    /// Fields are only read here; nothing in this class assigns them, so they keep their defaults
-    /// unless set by code in the library.
+    /// Audio stream info and encoding parameters
     /// </summary>
     public class AudioStream
     {
@@ -23,6 +22,33 @@ namespace MFWrapper
         private uint m_sampleRate;
 
         private uint m_bitrate;
+
+        /// <summary>
+        /// A value outside the enum leaves the subtype as an empty GUID.
+        /// </summary>
+        public AudioStream(AudioFormat subtype, uint numChannels, uint sampleRate, uint bitrate)
+            : this(Guid.Empty, numChannels, sampleRate, bitrate)
+        {
+            switch (subtype)
+            {
+                case AudioFormat.AAC: m_subtype = Module1.FromGUID(Module1.MFAudioFormat_AAC); break;
+                case AudioFormat.WMAudioV8: m_subtype = Module1.FromGUID(Module1.MFAudioFormat_WMAudioV8); break;
+                case AudioFormat.WMAudioV9: m_subtype = Module1.FromGUID(Module1.MFAudioFormat_WMAudioV9); break;
+            }
+        }
+
+        /// <summary>
+        /// A source's values, with the subtype it reports.
+        /// </summary>
+        internal AudioStream(Guid subtype, uint numChannels, uint sampleRate, uint bitrate)
+        {
+            m_subtype = subtype;
+            m_numChannels = numChannels;
+            m_sampleRate = sampleRate;
+            m_bitrate = bitrate;
+        }
+
+        internal Guid Subtype { get { return m_subtype; } }
 
         public uint Bitrate { get { return m_bitrate; } }
         public uint SampleRate { get { return m_sampleRate; } }

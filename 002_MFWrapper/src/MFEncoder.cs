@@ -100,6 +100,31 @@ namespace MFWrapper
         }
 
         /// <summary>
+        /// The whole input is encoded; a null format keeps the source stream's own.
+        /// </summary>
+        public void SetOutput(System.IO.Stream outputStream, ContainerType containerType, VideoStream videoFormat, AudioStream audioFormat)
+        {
+            SetOutput(outputStream, containerType, videoFormat, audioFormat, 0, 0);
+        }
+
+        /// <summary>
+        /// Times as in DSEncoder.SetOutput: a zero endTime means no end limit.
+        /// </summary>
+        public void SetOutput(System.IO.Stream outputStream, ContainerType containerType, VideoStream videoFormat, AudioStream audioFormat, long startTime, long endTime)
+        {
+            if (startTime < 0 || endTime < 0 || (endTime != 0 && startTime > endTime))
+                throw new MFException("Unable to create output", unchecked((int)0x80070057));
+
+            int hr = CreateSinkWriter(outputStream, containerType);
+            if (hr != 0) throw new MFException("Unable to create output", hr);
+
+            m_videoFormat = videoFormat;
+            m_audioFormat = audioFormat;
+            m_startTime = startTime;
+            m_endTime = endTime;
+        }
+
+        /// <summary>
         /// Start encode process. Please subscribe to event before call
         /// </summary>
         public void StartEncode()

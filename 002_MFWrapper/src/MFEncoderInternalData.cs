@@ -1,6 +1,7 @@
 namespace MFWrapper
 {
     using System.Runtime.ExceptionServices;
+    using System.Runtime.InteropServices;
 
     /// <summary>
     /// Internal code: initialize Media Foundation TransCode object supported video and audio
@@ -18,6 +19,26 @@ namespace MFWrapper
         /// Types of audio for opportunity of encoding
         /// </summary>
         private static _GUID*[] m_negotiateAudioFormats;
+
+        static MFEncoder()
+        {
+            m_negotiateVideoFormats = ToNative(Module1.MFVideoFormat_NV12, Module1.MFVideoFormat_YUY2, Module1.MFVideoFormat_RGB32, Module1.MFVideoFormat_RGB24);
+            m_negotiateAudioFormats = ToNative(Module1.MFAudioFormat_PCM, Module1.MFAudioFormat_Float);
+        }
+
+        /// <summary>
+        /// Copies the GUIDs to memory that never moves.
+        /// </summary>
+        private static _GUID*[] ToNative(params _GUID[] guids)
+        {
+            _GUID*[] result = new _GUID*[guids.Length];
+            for (int i = 0; i < guids.Length; i++)
+            {
+                result[i] = (_GUID*)NativeMemory.Alloc((nuint)sizeof(_GUID));
+                *result[i] = guids[i];
+            }
+            return result;
+        }
         #endregion
     }
 }

@@ -85,6 +85,16 @@ namespace MFWrapper
             }
         }
 
+        /// <summary>
+        /// A source's values, with its subtype and Media Foundation interlace number.
+        /// </summary>
+        internal VideoStream(Guid subtype, uint width, uint height, uint numerator, uint denominator, uint interlace, uint bitrate)
+            : this(VideoFormat.H264, width, height, numerator, denominator, InterlaceMode.Unknown, bitrate)
+        {
+            m_subtype = subtype;
+            m_interlace = interlace;
+        }
+
         public Guid Subtype { get { return m_subtype; } }
         
         public uint Width { get { return m_width; } }
