@@ -96,8 +96,8 @@ public class DSEncoderTests
         Assert.Equal((300, 3 * Media.AudioRate / 10), Counts(Encode(avi, Mp4(), null, 2000000, 5000000)));
 
         Int32 events = 0;
-        Byte[] stopped = Encode(Media.Avi(Media.TempPath("big.avi"), 200, frameBytes: 32000), Mp4(), e => e.ProgressChange += (s, a) => { events++; e.StopEncode(); });
-        Assert.Equal((1, true), (events, stopped.Length < 200 * 32000));
+        Byte[] stopped = Encode(avi, Mp4(), e => e.ProgressChange += (s, a) => { events++; e.StopEncode(); });
+        Assert.Equal((1, 0), (events, stopped.Length));
 
         using (DSEncoder encoder = new DSEncoder())
         {

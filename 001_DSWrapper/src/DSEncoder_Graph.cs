@@ -144,19 +144,22 @@ namespace DSWrapper
                 hr = m_filterGraph->QueryInterface(Module1.IID_IMediaControl, (void**)&control);
             if (hr >= 0)
                 hr = m_filterGraph->QueryInterface(Module1.IID_IMediaEvent, (void**)&mediaEvent);
-            if (hr >= 0)
-                hr = control->Run();
 
+            // Progress starts at 0 before the graph runs, so a handler can stop the encode at once.
             m_continueEncode = 1;
+            if (hr >= 0)
+                OnProgressChange(new ProgressChangeEventArgs(0));
+            if (hr >= 0 && m_continueEncode != 0)
+                hr = control->Run();
             while (hr >= 0 && m_continueEncode != 0)
             {
-                seeking->GetCurrentPosition(&position);
-                OnProgressChange(new ProgressChangeEventArgs(end > start ? (Double)(position - start) / (end - start) : 0));
-                if (m_continueEncode != 0 && mediaEvent->WaitForCompletion(100, &code) >= 0)
+                if (mediaEvent->WaitForCompletion(100, &code) >= 0)
                 {
                     OnProgressChange(new ProgressChangeEventArgs(1.0));
                     break;
                 }
+                seeking->GetCurrentPosition(&position);
+                OnProgressChange(new ProgressChangeEventArgs(end > start ? (Double)(position - start) / (end - start) : 0));
             }
             if (control != null) control->Stop();
 
