@@ -164,7 +164,7 @@ internal class SourceReader
 internal class SinkWriter
 {
     internal Stream Stream;
-    internal List<MediaType> Inputs = new List<MediaType>();
+    internal UInt32 Streams;
     internal Boolean Writing;
 }
 
@@ -266,24 +266,20 @@ internal unsafe struct IMFSinkWriter
 
     public Int32 AddStream(IMFMediaType* targetType, UInt32* streamIndex)
     {
-        Writer.Inputs.Add(null);
-        *streamIndex = (UInt32)Writer.Inputs.Count - 1;
+        *streamIndex = Writer.Streams++;
         return 0;
     }
 
     public Int32 SetInputMediaType(UInt32 streamIndex, IMFMediaType* inputType, IMFAttributes* encodingParameters)
     {
-        if (streamIndex >= Writer.Inputs.Count)
-            return MF_E_INVALIDSTREAMNUMBER;
-        Writer.Inputs[(Int32)streamIndex] = ComObject.Of<MediaType>(inputType);
-        return 0;
+        return streamIndex < Writer.Streams ? 0 : MF_E_INVALIDSTREAMNUMBER;
     }
 
     public Int32 BeginWriting() { Writer.Writing = true; return 0; }
 
     public Int32 WriteSample(UInt32 streamIndex, IMFSample* sample)
     {
-        if (!Writer.Writing || streamIndex >= Writer.Inputs.Count)
+        if (!Writer.Writing || streamIndex >= Writer.Streams)
             return Writer.Writing ? MF_E_INVALIDSTREAMNUMBER : MF_E_INVALIDREQUEST;
         Byte[] data = ComObject.Of<MFSample>(sample).Data;
         Writer.Stream.Write(data, 0, data.Length);
