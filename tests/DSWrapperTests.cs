@@ -172,7 +172,7 @@ public class DSEncoderTests
         stopped.Dispose();
         Int64 read = Interlocked.Read(ref half.BytesRead);
         Thread.Sleep(500);
-        Assert.Equal((read, true), (Interlocked.Read(ref half.BytesRead), read < samples));
+        Assert.Equal((read, true, false), (Interlocked.Read(ref half.BytesRead), read < samples, half.CanRead));
         Assert.Throws<DSException>(() => DSPlayer.Play(new MemoryStream(new Byte[100])));
     }
 

@@ -16,6 +16,8 @@ namespace DSWrapper
             Stop();
             if (disposing)
             {
+                m_stream?.Dispose();
+                m_stream = null;
                 GC.SuppressFinalize(this);
             }
         }
