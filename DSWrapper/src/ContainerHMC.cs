@@ -28,7 +28,7 @@ namespace DSWrapper
         /// </summary>
         internal override unsafe Int32 ConfigureContainer(IGraphBuilder* graphBuilder, IPin* videoPin, IPin* audioPin, IPin* subtitlePin, IPin* writerPin)
         {
-            return ConfigureFilters(graphBuilder, Module1.CLSID_HMCVideoEncoder, Module1.CLSID_HMCAudioEncoder, Module1.CLSID_HMCMuxer,
+            return ConfigureFilters(graphBuilder, Native.CLSID_HMCVideoEncoder, Native.CLSID_HMCAudioEncoder, Native.CLSID_HMCMuxer,
                 m_container == Container.MPEG4AAC ? null : videoPin, audioPin, subtitlePin, writerPin,
                 ["ScanType", m_scanType], ["Bitrate", m_audBitrate], ["Streamable", m_streamable]);
         }
@@ -40,12 +40,12 @@ namespace DSWrapper
         {
             switch (m_container)
             {
-                case Container.AVI: *pGUID = Module1.MEDIASUBTYPE_Avi; break;
-                case Container.MP4: *pGUID = Module1.MEDIASUBTYPE_MP4; break;
-                case Container.FLV: *pGUID = Module1.MEDIASUBTYPE_FLV; break;
-                case Container.MPEG1: *pGUID = Module1.MEDIASUBTYPE_MPEG1System; break;
-                case Container.MPEG2: *pGUID = Module1.MEDIASUBTYPE_MPEG2_TRANSPORT; break;
-                default: *pGUID = Module1.MEDIASUBTYPE_MPEG_ADTS_AAC; break;
+                case Container.AVI: *pGUID = Native.MEDIASUBTYPE_Avi; break;
+                case Container.MP4: *pGUID = Native.MEDIASUBTYPE_MP4; break;
+                case Container.FLV: *pGUID = Native.MEDIASUBTYPE_FLV; break;
+                case Container.MPEG1: *pGUID = Native.MEDIASUBTYPE_MPEG1System; break;
+                case Container.MPEG2: *pGUID = Native.MEDIASUBTYPE_MPEG2_TRANSPORT; break;
+                default: *pGUID = Native.MEDIASUBTYPE_MPEG_ADTS_AAC; break;
             }
             return pGUID;
         }

@@ -22,13 +22,13 @@ namespace DSWrapper
 
         internal override unsafe Int32 ConfigureContainer(IGraphBuilder* graphBuilder, IPin* videoPin, IPin* audioPin, IPin* subtitlePin, IPin* writerPin)
         {
-            return ConfigureFilters(graphBuilder, Module1.CLSID_MPEG2VideoEncoder, Module1.CLSID_MPEG2AudioEncoder, Module1.CLSID_MPEG2Muxer,
+            return ConfigureFilters(graphBuilder, Native.CLSID_MPEG2VideoEncoder, Native.CLSID_MPEG2AudioEncoder, Native.CLSID_MPEG2Muxer,
                 videoPin, audioPin, subtitlePin, writerPin, ["ScanType", m_scanType], ["Bitrate", m_audBitrate, "MpaLayer", m_mpaLayer], []);
         }
 
         internal override unsafe _GUID* GetSubtype(_GUID* pGUID)
         {
-            *pGUID = Module1.MEDIASUBTYPE_MPEG2_PROGRAM;
+            *pGUID = Native.MEDIASUBTYPE_MPEG2_PROGRAM;
             return pGUID;
         }
     }

@@ -15,7 +15,7 @@ namespace DSWrapper
 
         internal override unsafe _GUID* GetSubtype(_GUID* pGUID)
         {
-            *pGUID = Module1.MEDIASUBTYPE_MPEG2_TRANSPORT;
+            *pGUID = Native.MEDIASUBTYPE_MPEG2_TRANSPORT;
             return pGUID;
         }
     }

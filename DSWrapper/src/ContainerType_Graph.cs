@@ -10,7 +10,7 @@ namespace DSWrapper
         internal static unsafe Boolean IsMPEG2Installed()
         {
             IBaseFilter* encoder = null;
-            if (Module1.CoCreateInstance(Module1.CLSID_MPEG2VideoEncoder, Module1.IID_IBaseFilter, (void**)&encoder) < 0)
+            if (Native.CoCreateInstance(Native.CLSID_MPEG2VideoEncoder, Native.IID_IBaseFilter, (void**)&encoder) < 0)
                 return false;
             encoder->Release();
             return true;

@@ -20,14 +20,14 @@ namespace DSWrapper
 
         internal override unsafe Int32 ConfigureContainer(IGraphBuilder* graphBuilder, IPin* videoPin, IPin* audioPin, IPin* subtitlePin, IPin* writerPin)
         {
-            return ConfigureFilters(graphBuilder, Module1.CLSID_VP8Encoder, Module1.CLSID_VorbisEncoder,
-                m_muxMode == WebmMuxMode.WebmMuxer ? Module1.CLSID_WebmMuxer : Module1.CLSID_MatroskaMuxer,
+            return ConfigureFilters(graphBuilder, Native.CLSID_VP8Encoder, Native.CLSID_VorbisEncoder,
+                m_muxMode == WebmMuxMode.WebmMuxer ? Native.CLSID_WebmMuxer : Native.CLSID_MatroskaMuxer,
                 videoPin, audioPin, subtitlePin, writerPin, [], ["Bitrate", m_audBitrate], []);
         }
 
         internal override unsafe _GUID* GetSubtype(_GUID* pGUID)
         {
-            *pGUID = Module1.MEDIASUBTYPE_WebM;
+            *pGUID = Native.MEDIASUBTYPE_WebM;
             return pGUID;
         }
     }

@@ -20,13 +20,13 @@ namespace DSWrapper
 
         internal override unsafe Int32 ConfigureContainer(IGraphBuilder* graphBuilder, IPin* videoPin, IPin* audioPin, IPin* subtitlePin, IPin* writerPin)
         {
-            return ConfigureFilters(graphBuilder, Module1.CLSID_WMVideoEncoder, Module1.CLSID_WMAudioEncoder, Module1.CLSID_ASFMuxer,
+            return ConfigureFilters(graphBuilder, Native.CLSID_WMVideoEncoder, Native.CLSID_WMAudioEncoder, Native.CLSID_ASFMuxer,
                 videoPin, audioPin, subtitlePin, writerPin, ["Subtype", m_videoSubtype], ["Bitrate", m_audBitrate], []);
         }
 
         internal override unsafe _GUID* GetSubtype(_GUID* pGUID)
         {
-            *pGUID = Module1.MEDIASUBTYPE_Asf;
+            *pGUID = Native.MEDIASUBTYPE_Asf;
             return pGUID;
         }
     }

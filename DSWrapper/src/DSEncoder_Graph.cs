@@ -14,15 +14,15 @@ namespace DSWrapper
             IBaseFilter* source = null;
             IBaseFilter* demux = null;
             IMediaSeeking* seeking = null;
-            Int32 hr = Module1.CoCreateInstance(Module1.CLSID_FilterGraph, Module1.IID_IFilterGraph, (void**)&graph);
+            Int32 hr = Native.CoCreateInstance(Native.CLSID_FilterGraph, Native.IID_IFilterGraph, (void**)&graph);
             if (hr >= 0)
-                hr = graph->QueryInterface(Module1.IID_IGraphBuilder, (void**)&graphBuilder);
+                hr = graph->QueryInterface(Native.IID_IGraphBuilder, (void**)&graphBuilder);
             if (hr >= 0)
                 hr = graphBuilder->AddSourceFilter(filePath, "Source", &source);
             if (hr >= 0)
                 hr = AddDemux(graphBuilder, source, &demux);
             if (hr >= 0 && seekable)
-                hr = demux->QueryInterface(Module1.IID_IMediaSeeking, (void**)&seeking);
+                hr = demux->QueryInterface(Native.IID_IMediaSeeking, (void**)&seeking);
             if (seeking != null) seeking->Release();
             if (graphBuilder != null) graphBuilder->Release();
             SetGraph(hr, graph, source, demux);
@@ -38,7 +38,7 @@ namespace DSWrapper
             Int32 hr = input.GetInputFilter(&filter);
             if (filter != null) filter->AddRef();
             if (hr >= 0)
-                hr = Module1.CoCreateInstance(Module1.CLSID_FilterGraph, Module1.IID_IFilterGraph, (void**)&graph);
+                hr = Native.CoCreateInstance(Native.CLSID_FilterGraph, Native.IID_IFilterGraph, (void**)&graph);
             if (hr >= 0)
                 hr = graph->AddFilter(filter, "Input");
             SetGraph(hr, graph, filter, filter);
@@ -68,13 +68,13 @@ namespace DSWrapper
                 pin->QueryPinInfo(&info);
                 info.pFilter->Release();
                 Guid major = mediaType.majortype;
-                if (major == Module1.MEDIATYPE_Video)
+                if (major == Native.MEDIATYPE_Video)
                     m_sourcePins.Add(new PinVideoItem(i, 1, ((VIDEOINFOHEADER*)mediaType.pbFormat)->bmiHeader.biWidth, ((VIDEOINFOHEADER*)mediaType.pbFormat)->bmiHeader.biHeight));
-                else if (major == Module1.MEDIATYPE_Audio)
+                else if (major == Native.MEDIATYPE_Audio)
                     m_sourcePins.Add(new PinInfoItem(i, 1, PinMediaType.Audio));
-                else if (major == Module1.MEDIATYPE_Text)
+                else if (major == Native.MEDIATYPE_Text)
                     m_sourcePins.Add(new PinSubtitleItem(i, 1, new String(info.achName)));
-                Module1.FreeMediaType(&mediaType);
+                Native.FreeMediaType(&mediaType);
                 pin->Release();
             }
         }
@@ -86,7 +86,7 @@ namespace DSWrapper
         {
             IMediaSeeking* seeking = null;
             Int64 duration = 0;
-            Int32 hr = m_filterGraph->QueryInterface(Module1.IID_IMediaSeeking, (void**)&seeking);
+            Int32 hr = m_filterGraph->QueryInterface(Native.IID_IMediaSeeking, (void**)&seeking);
             if (hr >= 0)
             {
                 hr = seeking->GetDuration(&duration);
@@ -124,9 +124,9 @@ namespace DSWrapper
                     *pin = GetPin(m_demuxFilter, _PinDirection.PINDIR_OUTPUT, (Int32)item.Index);
             }
             if (hr >= 0)
-                hr = m_filterGraph->QueryInterface(Module1.IID_IGraphBuilder, (void**)&graphBuilder);
+                hr = m_filterGraph->QueryInterface(Native.IID_IGraphBuilder, (void**)&graphBuilder);
             if (hr >= 0)
-                hr = Module1.CreateStreamWriter(m_outputStream, &writer);
+                hr = Native.CreateStreamWriter(m_outputStream, &writer);
             if (hr >= 0)
                 hr = graphBuilder->AddFilter(writer, "Writer");
             if (hr >= 0)
@@ -135,15 +135,15 @@ namespace DSWrapper
                 hr = m_containerType.ConfigureContainer(graphBuilder, videoPin, audioPin, subtitlePin, writerPin);
             }
             if (hr >= 0)
-                hr = m_filterGraph->QueryInterface(Module1.IID_IMediaSeeking, (void**)&seeking);
+                hr = m_filterGraph->QueryInterface(Native.IID_IMediaSeeking, (void**)&seeking);
             if (hr >= 0 && end == 0)
                 hr = seeking->GetDuration(&end);
             if (hr >= 0)
-                hr = seeking->SetPositions(&start, Module1.AM_SEEKING_AbsolutePositioning, &end, Module1.AM_SEEKING_AbsolutePositioning);
+                hr = seeking->SetPositions(&start, Native.AM_SEEKING_AbsolutePositioning, &end, Native.AM_SEEKING_AbsolutePositioning);
             if (hr >= 0)
-                hr = m_filterGraph->QueryInterface(Module1.IID_IMediaControl, (void**)&control);
+                hr = m_filterGraph->QueryInterface(Native.IID_IMediaControl, (void**)&control);
             if (hr >= 0)
-                hr = m_filterGraph->QueryInterface(Module1.IID_IMediaEvent, (void**)&mediaEvent);
+                hr = m_filterGraph->QueryInterface(Native.IID_IMediaEvent, (void**)&mediaEvent);
 
             // Progress starts at 0 before the graph runs, so a handler can stop the encode at once.
             m_continueEncode = 1;

@@ -74,7 +74,7 @@ namespace DSWrapper
         {
             Int32 hr = 0;
             IPin* output = GetFirstPin(source, _PinDirection.PINDIR_OUTPUT);
-            foreach (_GUID clsid in new[] { Module1.CLSID_AviSplitter, Module1.CLSID_WAVEParser })
+            foreach (_GUID clsid in new[] { Native.CLSID_AviSplitter, Native.CLSID_WAVEParser })
             {
                 if ((hr = AddFilter(graphBuilder, clsid, [], demux)) >= 0 && (hr = ConnectPins(graphBuilder, output, *demux, 0)) >= 0)
                     break;
@@ -95,11 +95,11 @@ namespace DSWrapper
         internal static unsafe Int32 AddFilter(IGraphBuilder* graphBuilder, _GUID clsid, Object[] settings, IBaseFilter** filter)
         {
             IPropertyBag* bag = null;
-            Int32 hr = Module1.CoCreateInstance(clsid, Module1.IID_IBaseFilter, (void**)filter);
+            Int32 hr = Native.CoCreateInstance(clsid, Native.IID_IBaseFilter, (void**)filter);
             if (hr >= 0)
                 hr = graphBuilder->AddFilter(*filter, null);
             if (hr >= 0)
-                hr = (*filter)->QueryInterface(Module1.IID_IPropertyBag, (void**)&bag);
+                hr = (*filter)->QueryInterface(Native.IID_IPropertyBag, (void**)&bag);
             for (Int32 i = 0; hr >= 0 && i < settings.Length; i += 2)
                 hr = bag->Write((String)settings[i], settings[i + 1]);
             if (bag != null) bag->Release();

@@ -34,11 +34,11 @@ namespace DSWrapper
             IBaseFilter* demux = null;
             IMediaControl* mediaControl = null;
             IPin* pin;
-            Int32 hr = Module1.CoCreateInstance(Module1.CLSID_FilterGraph, Module1.IID_IFilterGraph, (void**)&graph);
+            Int32 hr = Native.CoCreateInstance(Native.CLSID_FilterGraph, Native.IID_IFilterGraph, (void**)&graph);
             if (hr >= 0)
-                hr = graph->QueryInterface(Module1.IID_IGraphBuilder, (void**)&graphBuilder);
+                hr = graph->QueryInterface(Native.IID_IGraphBuilder, (void**)&graphBuilder);
             if (hr >= 0)
-                hr = Module1.CreateStreamSource(stream, &source);
+                hr = Native.CreateStreamSource(stream, &source);
             if (hr >= 0)
                 hr = graphBuilder->AddFilter(source, "Source");
             if (hr >= 0)
@@ -49,10 +49,10 @@ namespace DSWrapper
                 IBaseFilter* renderer = null;
                 pin->ConnectionMediaType(&mediaType);
                 Guid major = mediaType.majortype;
-                Module1.FreeMediaType(&mediaType);
-                if (major == Module1.MEDIATYPE_Video || major == Module1.MEDIATYPE_Audio)
+                Native.FreeMediaType(&mediaType);
+                if (major == Native.MEDIATYPE_Video || major == Native.MEDIATYPE_Audio)
                 {
-                    hr = DSEncoder.AddFilter(graphBuilder, major == Module1.MEDIATYPE_Video ? Module1.CLSID_VideoRenderer : Module1.CLSID_DSoundRender, [], &renderer);
+                    hr = DSEncoder.AddFilter(graphBuilder, major == Native.MEDIATYPE_Video ? Native.CLSID_VideoRenderer : Native.CLSID_DSoundRender, [], &renderer);
                     if (hr >= 0)
                         hr = DSEncoder.ConnectPins(graphBuilder, pin, renderer, 0);
                 }
@@ -60,7 +60,7 @@ namespace DSWrapper
                 pin->Release();
             }
             if (hr >= 0)
-                hr = graph->QueryInterface(Module1.IID_IMediaControl, (void**)&mediaControl);
+                hr = graph->QueryInterface(Native.IID_IMediaControl, (void**)&mediaControl);
             if (hr >= 0)
                 hr = mediaControl->Run();
             if (graphBuilder != null) graphBuilder->Release();

@@ -17,9 +17,9 @@ namespace DSWrapper
         internal override unsafe Int32 GetInputFilter(IBaseFilter** inputFilter)
         {
             IPropertyBag* bag = null;
-            Int32 hr = Module1.CoCreateInstance(Module1.CLSID_DesktopSource, Module1.IID_IBaseFilter, (void**)inputFilter);
+            Int32 hr = Native.CoCreateInstance(Native.CLSID_DesktopSource, Native.IID_IBaseFilter, (void**)inputFilter);
             if (hr >= 0)
-                hr = (*inputFilter)->QueryInterface(Module1.IID_IPropertyBag, (void**)&bag);
+                hr = (*inputFilter)->QueryInterface(Native.IID_IPropertyBag, (void**)&bag);
             if (hr >= 0)
                 hr = bag->Write("FrameRate", m_fps);
             if (bag != null) bag->Release();

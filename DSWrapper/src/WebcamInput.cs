@@ -22,12 +22,12 @@ namespace DSWrapper
         /// </summary>
         internal override unsafe Int32 GetInputFilter(IBaseFilter** inputFilter)
         {
-            InputDictionary video = GetDevices(Module1.CLSID_VideoInputDeviceCategory);
-            InputDictionary audio = GetDevices(Module1.CLSID_AudioInputDeviceCategory);
+            InputDictionary video = GetDevices(Native.CLSID_VideoInputDeviceCategory);
+            InputDictionary audio = GetDevices(Native.CLSID_AudioInputDeviceCategory);
             IntPtr videoDevice, audioDevice;
             Int32 hr = video.TryGetValue(m_videoName, out videoDevice) && audio.TryGetValue(m_audioName, out audioDevice)
-                ? Module1.CreateCaptureSource((IBaseFilter*)videoDevice, (IBaseFilter*)audioDevice, inputFilter)
-                : Module1.VFW_E_NOT_FOUND;
+                ? Native.CreateCaptureSource((IBaseFilter*)videoDevice, (IBaseFilter*)audioDevice, inputFilter)
+                : Native.VFW_E_NOT_FOUND;
             foreach (IntPtr device in video.Values.Concat(audio.Values))
                 ((IBaseFilter*)device)->Release();
             return hr;
@@ -37,7 +37,7 @@ namespace DSWrapper
         {
             InputDictionary devices = new InputDictionary();
             IBaseFilter* device;
-            for (UInt32 i = 0; Module1.EnumDevices(category, i, &device) == 0; i++)
+            for (UInt32 i = 0; Native.EnumDevices(category, i, &device) == 0; i++)
             {
                 FILTER_INFO info;
                 device->QueryFilterInfo(&info);

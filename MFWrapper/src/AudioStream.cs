@@ -31,9 +31,9 @@ namespace MFWrapper
         {
             switch (subtype)
             {
-                case AudioFormat.AAC: m_subtype = Module1.FromGUID(Module1.MFAudioFormat_AAC); break;
-                case AudioFormat.WMAudioV8: m_subtype = Module1.FromGUID(Module1.MFAudioFormat_WMAudioV8); break;
-                case AudioFormat.WMAudioV9: m_subtype = Module1.FromGUID(Module1.MFAudioFormat_WMAudioV9); break;
+                case AudioFormat.AAC: m_subtype = Native.FromGUID(Native.MFAudioFormat_AAC); break;
+                case AudioFormat.WMAudioV8: m_subtype = Native.FromGUID(Native.MFAudioFormat_WMAudioV8); break;
+                case AudioFormat.WMAudioV9: m_subtype = Native.FromGUID(Native.MFAudioFormat_WMAudioV9); break;
             }
         }
 

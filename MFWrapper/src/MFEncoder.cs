@@ -63,7 +63,7 @@ namespace MFWrapper
         {         
             // 0x00020070 is the Media Foundation version passed to MFStartup; 0 requests full
             // startup. Any non-zero HRESULT aborts construction.
-            int hr = Module1.MFStartup(0x00020070, 0);
+            int hr = Native.MFStartup(0x00020070, 0);
             if (hr == 0) m_isMFStarted = true;
 
             if (!m_isMFStarted) throw new MFException("Media Foundation initialization failed", hr);

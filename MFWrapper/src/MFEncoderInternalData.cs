@@ -22,8 +22,8 @@ namespace MFWrapper
 
         static MFEncoder()
         {
-            m_negotiateVideoFormats = ToNative(Module1.MFVideoFormat_NV12, Module1.MFVideoFormat_YUY2, Module1.MFVideoFormat_RGB32, Module1.MFVideoFormat_RGB24);
-            m_negotiateAudioFormats = ToNative(Module1.MFAudioFormat_PCM, Module1.MFAudioFormat_Float);
+            m_negotiateVideoFormats = ToNative(Native.MFVideoFormat_NV12, Native.MFVideoFormat_YUY2, Native.MFVideoFormat_RGB32, Native.MFVideoFormat_RGB24);
+            m_negotiateAudioFormats = ToNative(Native.MFAudioFormat_PCM, Native.MFAudioFormat_Float);
         }
 
         /// <summary>

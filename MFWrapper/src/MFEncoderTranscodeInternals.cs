@@ -23,11 +23,11 @@ namespace MFWrapper
 
             int hr = CreateAttributes(&attributes);
             if (hr == 0 && input is string)
-                hr = Module1.MFCreateSourceReaderFromURL((string)input, attributes, &sourceReader);
+                hr = Native.MFCreateSourceReaderFromURL((string)input, attributes, &sourceReader);
             else if (hr == 0)
-                hr = Module1.MFCreateMFByteStreamOnStreamEx(input, &byteStream);
+                hr = Native.MFCreateMFByteStreamOnStreamEx(input, &byteStream);
             if (hr == 0 && byteStream != null)
-                hr = Module1.MFCreateSourceReaderFromByteStream(byteStream, attributes, &sourceReader);
+                hr = Native.MFCreateSourceReaderFromByteStream(byteStream, attributes, &sourceReader);
             if (attributes != null) attributes->Release();
             if (byteStream != null) byteStream->Release();
             if (hr != 0) throw new MFException("Unable to open input", hr);
@@ -43,23 +43,23 @@ namespace MFWrapper
                 ulong size = 0, rate = 0;
                 uint interlace = 0, bitrate = 0, channels = 0, sampleRate = 0, bytesPerSecond = 0;
                 m_sourceReader->GetStreamSelection(i, &selected);
-                type->GetGUID(Module1.MF_MT_MAJOR_TYPE, &major);
-                type->GetGUID(Module1.MF_MT_SUBTYPE, &subtype);
-                type->GetUINT64(Module1.MF_MT_FRAME_SIZE, &size);
-                type->GetUINT64(Module1.MF_MT_FRAME_RATE, &rate);
-                type->GetUINT32(Module1.MF_MT_INTERLACE_MODE, &interlace);
-                type->GetUINT32(Module1.MF_MT_AVG_BITRATE, &bitrate);
-                type->GetUINT32(Module1.MF_MT_AUDIO_NUM_CHANNELS, &channels);
-                type->GetUINT32(Module1.MF_MT_AUDIO_SAMPLES_PER_SECOND, &sampleRate);
-                type->GetUINT32(Module1.MF_MT_AUDIO_AVG_BYTES_PER_SECOND, &bytesPerSecond);
+                type->GetGUID(Native.MF_MT_MAJOR_TYPE, &major);
+                type->GetGUID(Native.MF_MT_SUBTYPE, &subtype);
+                type->GetUINT64(Native.MF_MT_FRAME_SIZE, &size);
+                type->GetUINT64(Native.MF_MT_FRAME_RATE, &rate);
+                type->GetUINT32(Native.MF_MT_INTERLACE_MODE, &interlace);
+                type->GetUINT32(Native.MF_MT_AVG_BITRATE, &bitrate);
+                type->GetUINT32(Native.MF_MT_AUDIO_NUM_CHANNELS, &channels);
+                type->GetUINT32(Native.MF_MT_AUDIO_SAMPLES_PER_SECOND, &sampleRate);
+                type->GetUINT32(Native.MF_MT_AUDIO_AVG_BYTES_PER_SECOND, &bytesPerSecond);
                 type->Release();
 
-                Guid kind = Module1.FromGUID(major);
-                if (kind == Module1.FromGUID(Module1.MFMediaType_Video))
+                Guid kind = Native.FromGUID(major);
+                if (kind == Native.FromGUID(Native.MFMediaType_Video))
                     m_sourceStreams.Add(new StreamInfoItem(i, selected,
-                        new VideoStream(Module1.FromGUID(subtype), (uint)(size >> 32), (uint)size, (uint)(rate >> 32), (uint)rate, interlace, bitrate)));
-                else if (kind == Module1.FromGUID(Module1.MFMediaType_Audio))
-                    m_sourceStreams.Add(new StreamInfoItem(i, selected, new AudioStream(Module1.FromGUID(subtype), channels, sampleRate, bytesPerSecond * 8)));
+                        new VideoStream(Native.FromGUID(subtype), (uint)(size >> 32), (uint)size, (uint)(rate >> 32), (uint)rate, interlace, bitrate)));
+                else if (kind == Native.FromGUID(Native.MFMediaType_Audio))
+                    m_sourceStreams.Add(new StreamInfoItem(i, selected, new AudioStream(Native.FromGUID(subtype), channels, sampleRate, bytesPerSecond * 8)));
                 else
                     m_sourceStreams.Add(new StreamInfoItem(i, selected));
             }
@@ -70,22 +70,22 @@ namespace MFWrapper
         /// </summary>
         private int CreateAttributes(IMFAttributes** attributes)
         {
-            int hr = Module1.MFCreateAttributes(attributes, 2);
-            if (hr == 0) hr = (*attributes)->SetUINT32(Module1.MF_READWRITE_ENABLE_HARDWARE_TRANSFORMS, m_hardwareTransform ? 1u : 0u);
+            int hr = Native.MFCreateAttributes(attributes, 2);
+            if (hr == 0) hr = (*attributes)->SetUINT32(Native.MF_READWRITE_ENABLE_HARDWARE_TRANSFORMS, m_hardwareTransform ? 1u : 0u);
             return hr;
         }
 
         private int CreateSinkWriter(System.IO.Stream outputStream, ContainerType containerType)
         {
-            _GUID[] containers = { Module1.MFTranscodeContainerType_ASF, Module1.MFTranscodeContainerType_MPEG4, Module1.MFTranscodeContainerType_3GP };
+            _GUID[] containers = { Native.MFTranscodeContainerType_ASF, Native.MFTranscodeContainerType_MPEG4, Native.MFTranscodeContainerType_3GP };
             IMFAttributes* attributes = null;
             IMFByteStream* byteStream = null;
             IMFSinkWriter* sinkWriter = null;
 
             int hr = CreateAttributes(&attributes);
-            if (hr == 0) hr = attributes->SetGUID(Module1.MF_TRANSCODE_CONTAINERTYPE, containers[(int)containerType]);
-            if (hr == 0) hr = Module1.MFCreateMFByteStreamOnStreamEx(outputStream, &byteStream);
-            if (hr == 0) hr = Module1.MFCreateSinkWriterFromURL(null, byteStream, attributes, &sinkWriter);
+            if (hr == 0) hr = attributes->SetGUID(Native.MF_TRANSCODE_CONTAINERTYPE, containers[(int)containerType]);
+            if (hr == 0) hr = Native.MFCreateMFByteStreamOnStreamEx(outputStream, &byteStream);
+            if (hr == 0) hr = Native.MFCreateSinkWriterFromURL(null, byteStream, attributes, &sinkWriter);
             if (attributes != null) attributes->Release();
             if (byteStream != null) byteStream->Release();
             if (hr != 0) return hr;
@@ -123,24 +123,24 @@ namespace MFWrapper
         private int AddOutputStream(StreamInfoItem item)
         {
             bool video = item.MediaType == StreamMediaType.Video;
-            _GUID major = video ? Module1.MFMediaType_Video : Module1.MFMediaType_Audio;
+            _GUID major = video ? Native.MFMediaType_Video : Native.MFMediaType_Audio;
             _GUID*[] formats = video ? m_negotiateVideoFormats : m_negotiateAudioFormats;
             IMFMediaType* outputType = null;
             IMFMediaType* inputType = null;
             uint outputIndex = 0;
 
-            int hr = Module1.MFCreateMediaType(&outputType);
+            int hr = Native.MFCreateMediaType(&outputType);
             if (hr == 0) hr = video ? SetVideoType(outputType, m_videoFormat ?? item.Video) : SetAudioType(outputType, m_audioFormat ?? item.Audio);
             if (hr == 0) hr = m_sinkWriter->AddStream(outputType, &outputIndex);
             if (outputType != null) outputType->Release();
             item.OutputIndex = outputIndex;
 
-            int negotiated = Module1.MF_E_INVALIDMEDIATYPE;
+            int negotiated = Native.MF_E_INVALIDMEDIATYPE;
             for (int i = 0; hr == 0 && negotiated != 0 && i < formats.Length; i++)
             {
-                hr = Module1.MFCreateMediaType(&inputType);
-                if (hr == 0) hr = inputType->SetGUID(Module1.MF_MT_MAJOR_TYPE, major);
-                if (hr == 0) hr = inputType->SetGUID(Module1.MF_MT_SUBTYPE, *formats[i]);
+                hr = Native.MFCreateMediaType(&inputType);
+                if (hr == 0) hr = inputType->SetGUID(Native.MF_MT_MAJOR_TYPE, major);
+                if (hr == 0) hr = inputType->SetGUID(Native.MF_MT_SUBTYPE, *formats[i]);
                 if (hr == 0) negotiated = m_sourceReader->SetCurrentMediaType(item.Index, null, inputType);
                 if (inputType != null) inputType->Release();
                 inputType = null;
@@ -154,23 +154,23 @@ namespace MFWrapper
 
         private static int SetVideoType(IMFMediaType* type, VideoStream stream)
         {
-            int hr = type->SetGUID(Module1.MF_MT_MAJOR_TYPE, Module1.MFMediaType_Video);
-            if (hr == 0) hr = type->SetGUID(Module1.MF_MT_SUBTYPE, stream.Subtype);
-            if (hr == 0) hr = type->SetUINT64(Module1.MF_MT_FRAME_SIZE, (ulong)stream.Width << 32 | stream.Height);
-            if (hr == 0) hr = type->SetUINT64(Module1.MF_MT_FRAME_RATE, (ulong)stream.Numerator << 32 | stream.Denominator);
-            if (hr == 0) hr = type->SetUINT64(Module1.MF_MT_PIXEL_ASPECT_RATIO, (ulong)stream.AspectX << 32 | stream.AspectY);
-            if (hr == 0) hr = type->SetUINT32(Module1.MF_MT_INTERLACE_MODE, stream.InterlaceInternal);
-            if (hr == 0) hr = type->SetUINT32(Module1.MF_MT_AVG_BITRATE, stream.Bitrate);
+            int hr = type->SetGUID(Native.MF_MT_MAJOR_TYPE, Native.MFMediaType_Video);
+            if (hr == 0) hr = type->SetGUID(Native.MF_MT_SUBTYPE, stream.Subtype);
+            if (hr == 0) hr = type->SetUINT64(Native.MF_MT_FRAME_SIZE, (ulong)stream.Width << 32 | stream.Height);
+            if (hr == 0) hr = type->SetUINT64(Native.MF_MT_FRAME_RATE, (ulong)stream.Numerator << 32 | stream.Denominator);
+            if (hr == 0) hr = type->SetUINT64(Native.MF_MT_PIXEL_ASPECT_RATIO, (ulong)stream.AspectX << 32 | stream.AspectY);
+            if (hr == 0) hr = type->SetUINT32(Native.MF_MT_INTERLACE_MODE, stream.InterlaceInternal);
+            if (hr == 0) hr = type->SetUINT32(Native.MF_MT_AVG_BITRATE, stream.Bitrate);
             return hr;
         }
 
         private static int SetAudioType(IMFMediaType* type, AudioStream stream)
         {
-            int hr = type->SetGUID(Module1.MF_MT_MAJOR_TYPE, Module1.MFMediaType_Audio);
-            if (hr == 0) hr = type->SetGUID(Module1.MF_MT_SUBTYPE, stream.Subtype);
-            if (hr == 0) hr = type->SetUINT32(Module1.MF_MT_AUDIO_NUM_CHANNELS, stream.NumChannels);
-            if (hr == 0) hr = type->SetUINT32(Module1.MF_MT_AUDIO_SAMPLES_PER_SECOND, stream.SampleRate);
-            if (hr == 0) hr = type->SetUINT32(Module1.MF_MT_AUDIO_AVG_BYTES_PER_SECOND, stream.Bitrate / 8);
+            int hr = type->SetGUID(Native.MF_MT_MAJOR_TYPE, Native.MFMediaType_Audio);
+            if (hr == 0) hr = type->SetGUID(Native.MF_MT_SUBTYPE, stream.Subtype);
+            if (hr == 0) hr = type->SetUINT32(Native.MF_MT_AUDIO_NUM_CHANNELS, stream.NumChannels);
+            if (hr == 0) hr = type->SetUINT32(Native.MF_MT_AUDIO_SAMPLES_PER_SECOND, stream.SampleRate);
+            if (hr == 0) hr = type->SetUINT32(Native.MF_MT_AUDIO_AVG_BYTES_PER_SECOND, stream.Bitrate / 8);
             return hr;
         }
 
@@ -183,14 +183,14 @@ namespace MFWrapper
             uint index = 0, flags = 0, ended = 0;
             IMFSample* sample = null;
 
-            int hr = m_sourceReader->GetPresentationAttribute(Module1.MF_SOURCE_READER_MEDIASOURCE, Module1.MF_PD_DURATION, &duration);
+            int hr = m_sourceReader->GetPresentationAttribute(Native.MF_SOURCE_READER_MEDIASOURCE, Native.MF_PD_DURATION, &duration);
             long end = m_endTime != 0 ? m_endTime : duration;
             m_continueEncode = true;
             while (hr == 0 && m_continueEncode && ended < m_streamsCountSel)
             {
-                hr = m_sourceReader->ReadSample(Module1.MF_SOURCE_READER_ANY_STREAM, 0, &index, &flags, &timestamp, &sample);
+                hr = m_sourceReader->ReadSample(Native.MF_SOURCE_READER_ANY_STREAM, 0, &index, &flags, &timestamp, &sample);
                 if (hr != 0) break;
-                if ((flags & Module1.MF_SOURCE_READERF_ENDOFSTREAM) != 0) ended++;
+                if ((flags & Native.MF_SOURCE_READERF_ENDOFSTREAM) != 0) ended++;
                 if (sample == null) continue;
 
                 bool beforeEnd = m_endTime == 0 || timestamp < m_endTime;
@@ -219,7 +219,7 @@ namespace MFWrapper
             m_sourceReader = null;
             m_sinkWriter = null;
 
-            if (m_isMFStarted) Module1.MFShutdown();
+            if (m_isMFStarted) Native.MFShutdown();
             m_isMFStarted = false;
         }
         #endregion

@@ -64,11 +64,11 @@ namespace MFWrapper
 
             switch (subtype)
             {
-                case VideoFormat.H264: m_subtype = Module1.FromGUID(Module1.MFVideoFormat_H264); break;
-                case VideoFormat.WMV1: m_subtype = Module1.FromGUID(Module1.MFVideoFormat_WMV1); break;
-                case VideoFormat.WMV2: m_subtype = Module1.FromGUID(Module1.MFVideoFormat_WMV2); break;
-                case VideoFormat.WMV3: m_subtype = Module1.FromGUID(Module1.MFVideoFormat_WMV3); break;
-                case VideoFormat.WVC1: m_subtype = Module1.FromGUID(Module1.MFVideoFormat_WVC1); break;
+                case VideoFormat.H264: m_subtype = Native.FromGUID(Native.MFVideoFormat_H264); break;
+                case VideoFormat.WMV1: m_subtype = Native.FromGUID(Native.MFVideoFormat_WMV1); break;
+                case VideoFormat.WMV2: m_subtype = Native.FromGUID(Native.MFVideoFormat_WMV2); break;
+                case VideoFormat.WMV3: m_subtype = Native.FromGUID(Native.MFVideoFormat_WMV3); break;
+                case VideoFormat.WVC1: m_subtype = Native.FromGUID(Native.MFVideoFormat_WVC1); break;
             }
 
             // Enum members map to the MFVideoInterlaceMode numbers named on each case; Unknown and

@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using static Module1;
+using static Native;
 
 internal enum _PinDirection
 {
@@ -40,7 +40,7 @@ internal unsafe struct FILTER_INFO
     public fixed Char achName[128];
 }
 
-internal static unsafe partial class Module1
+internal static unsafe partial class Native
 {
     internal const Int32 S_FALSE = 1, EC_COMPLETE = 1, E_ABORT = unchecked((Int32)0x80004004), E_POINTER = unchecked((Int32)0x80004003),
         REGDB_E_CLASSNOTREG = unchecked((Int32)0x80040154), VFW_E_NOT_FOUND = unchecked((Int32)0x80040216), VFW_E_CANNOT_CONNECT = unchecked((Int32)0x80040217);

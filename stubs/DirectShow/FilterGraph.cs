@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using static Module1;
+using static Native;
 
 internal record struct MediaSample(Int64 Time, Byte[] Data);
 

@@ -5,9 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static Module1;
+using static Native;
 
-internal static unsafe partial class Module1
+internal static unsafe partial class Native
 {
     internal const Int32 MF_E_PLATFORM_NOT_INITIALIZED = unchecked((Int32)0xC00D36B0), MF_E_INVALIDREQUEST = unchecked((Int32)0xC00D36B2),
         MF_E_INVALIDSTREAMNUMBER = unchecked((Int32)0xC00D36B3), MF_E_INVALIDMEDIATYPE = unchecked((Int32)0xC00D36B4),
