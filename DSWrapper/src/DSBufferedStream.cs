@@ -100,7 +100,7 @@ namespace DSWrapper
         #region Stream methods
 
         /// <summary>
-        /// seeks a position in the simnulated bufferd wp_Stream
+        /// seeks a position in the simulated buffered stream
         /// </summary>
         /// <param name="offset">new position</param>
         /// <param name="origin">Seek origin</param>
@@ -119,7 +119,7 @@ namespace DSWrapper
                         }
                         m_streamPosBuffer = offset;
                     }
-                    /* the seek is out of of the inner stream, do buffer tricks */
+                    /* the seek is out of the inner stream, do buffer tricks */
                     else
                     {
                         Int64 bufBegin = m_streamPosBuffer;
@@ -158,7 +158,7 @@ namespace DSWrapper
         /// <summary>
         /// Extend the length of the stream
         /// </summary>
-        /// <param name="value">new length of the wp_Stream</param>
+        /// <param name="value">new length of the stream</param>
         public override void SetLength(Int64 value)
         {
             if (m_bufferLength > 0)
@@ -199,7 +199,7 @@ namespace DSWrapper
         /// <param name="offset">start offset of read bytes in buffer</param>
         /// <param name="count">count of bytes to read</param>
         /// <returns>
-        ///     numer of bytes read. If end of stream, return zero
+        ///     number of bytes read. If end of stream, return zero
         /// </returns>
         public override Int32 Read(Byte[] buffer, Int32 offset, Int32 count)
         {
@@ -213,10 +213,7 @@ namespace DSWrapper
                     buffer[offset++] = m_buffer[m_bufferPos++];
                 }
                 while (--i > 0);
-                if (byteCount > 0)
-                {
-                    return byteCount;
-                }
+                return byteCount;
             }
 
             return 0;
@@ -231,12 +228,11 @@ namespace DSWrapper
         public override void Write(Byte[] buffer, Int32 offset, Int32 count)
         {
             Int32 byteCount;
-            Int64 x;
 
             // A write positioned inside data already sent only advances the position.
-            if ((x = m_streamPosBuffer) < m_streamLength)
+            if (m_streamPosBuffer < m_streamLength)
             {
-                m_streamPosBuffer = count + x;
+                m_streamPosBuffer += count;
                 return;
             }
 
@@ -265,16 +261,16 @@ namespace DSWrapper
                 SendBuffer();
             }
 
-            // write complete new blocks directly into the wp_InnerStream
+            // write complete new blocks directly into the inner stream
             if (0 < (byteCount = count / m_buffer.Length * m_buffer.Length))
             {
                 m_innerStream.Write(buffer, offset, byteCount);
                 m_streamPosBuffer += byteCount;
                 offset += byteCount;
                 count -= byteCount;
-                if ((x = m_streamPosBuffer) > m_streamLength)
+                if (m_streamPosBuffer > m_streamLength)
                 {
-                    m_streamLength = x;
+                    m_streamLength = m_streamPosBuffer;
                 }
             }
 
@@ -297,7 +293,7 @@ namespace DSWrapper
         }
 
         /// <summary>
-        /// Flushes the buffered data to the underlying wp_Stream
+        /// Flushes the buffered data to the underlying stream
         /// </summary>
         public override void Flush()
         {
@@ -319,21 +315,20 @@ namespace DSWrapper
         /// </summary>
         void SendBuffer()
         {
-            // write the buffer to the wp_InnerStream
+            // write the buffer to the inner stream
             m_innerStream.Write(m_buffer, 0, m_bufferLength);
             // clear and reset the buffer
             Array.Clear(m_buffer, 0, m_bufferLength);
 
-            m_streamPosBuffer = m_bufferLength + m_streamPosBuffer;
+            m_streamPosBuffer += m_bufferLength;
             m_bufferPos = 0;
             m_bufferLength = 0;
 
             // do we have to adjust the length? we don't have to call Length because
-            // we already know positions and no seeks in the wp_InnerStream are necessary
-            Int64 x;
-            if ((x = m_streamPosBuffer) > m_streamLength)
+            // we already know positions and no seeks in the inner stream are necessary
+            if (m_streamPosBuffer > m_streamLength)
             {
-                m_streamLength = x;
+                m_streamLength = m_streamPosBuffer;
             }
         }
 
