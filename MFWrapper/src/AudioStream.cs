@@ -2,8 +2,6 @@ namespace MFWrapper
 {
     using System;
 
-    using System.Runtime.InteropServices;
-
     public enum AudioFormat
     {
         AAC = 0,

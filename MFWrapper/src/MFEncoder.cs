@@ -3,7 +3,6 @@ namespace MFWrapper
     using System;
     using System.Collections.Generic;
 
-    using System.Runtime.InteropServices;
     using System.Runtime.ExceptionServices;
 
     public enum ContainerType
@@ -166,7 +165,7 @@ namespace MFWrapper
         /// objects are still released.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.I1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             ReleaseUnmanagedResources();
         }

@@ -1,6 +1,5 @@
 namespace MFWrapper
 {
-    using System.Runtime.ExceptionServices;
     using System.Runtime.InteropServices;
 
     /// <summary>
