@@ -9,7 +9,7 @@ namespace DSWrapper
         /// </summary>
         internal unsafe static IPin* GetFirstPin(IBaseFilter* filter, _PinDirection direction)
         {
-            return DSEncoder.GetPin(filter, direction, 0);
+            return GetPin(filter, direction, 0);
         }
 
         /// <summary>
@@ -17,7 +17,7 @@ namespace DSWrapper
         /// </summary>
         internal unsafe static Int32 ClearGraphFrom(IFilterGraph* filterGraph, IBaseFilter* fromFilter)
         {
-            return DSEncoder.ClearGraphFrom(filterGraph, fromFilter, 0);
+            return ClearGraphFrom(filterGraph, fromFilter, 0);
         }
 
         /// <summary>

@@ -19,12 +19,10 @@ namespace DSWrapper
             {
                 using (DSEncoder encoder = new DSEncoder())
                 {
-                    // The second argument selects the SetInput overload that is not used by the
-                    // public one-argument SetInput.
+                    // The second argument asks for a seekable demultiplexer, as GetDuration needs.
                     encoder.SetInput(file.FullName, true);
                     // GetDuration is read in milliseconds.
-                    TimeSpan dur = TimeSpan.FromMilliseconds(encoder.GetDuration());
-                    duration = dur;
+                    duration = TimeSpan.FromMilliseconds(encoder.GetDuration());
                     resolution = "0x0";
                     foreach (PinInfoItem pinInfo in encoder.SourcePins)
                     {

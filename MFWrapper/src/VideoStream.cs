@@ -1,8 +1,6 @@
 namespace MFWrapper
 {
     using System;
-
-    using System.Runtime.InteropServices;
     
     public enum VideoFormat
     {
@@ -135,7 +133,7 @@ namespace MFWrapper
         /// in double.
         /// </summary>
         public override string ToString() { return string.Format("{0}x{1} - {2:#.##} fps - {3} bps - {4} - {5}", m_width, m_height,
-            (double)m_numerator / (double)m_denominator, m_bitrate,
+            (double)m_numerator / m_denominator, m_bitrate,
             Interlace, m_subtype
             ); }
 
