@@ -5,7 +5,7 @@ using System.Threading;
 using DSWrapper;
 using Xunit;
 
-public class DSEncoderTests
+public class DSWrapperTests
 {
     internal static Byte[] Encode(String input, ContainerType container, Action<DSEncoder> prepare = null, Int64 start = 0, Int64 end = 0)
     {

@@ -4,7 +4,7 @@ using System.Linq;
 using MFWrapper;
 using Xunit;
 
-public class MFEncoderTests
+public class MFWrapperTests
 {
     static Byte[] Transcode(String input, Action<MFEncoder> prepare = null, Int64 start = 0, Int64 end = 0)
     {
@@ -49,8 +49,8 @@ public class MFEncoderTests
         Double progress = 0;
         Byte[] all = Transcode(avi, e => e.ProgressChange += (s, a) => progress = a.Progress);
         Assert.Equal((1000, Media.AudioRate, 1000 + Media.AudioRate, 1.0), (all.Count(b => b == Media.VideoByte), all.Count(b => b == Media.AudioByte), all.Length, progress));
-        Assert.Equal((1000, 0), DSEncoderTests.Counts(Transcode(avi, e => e.SourceStreams.First(s => s.MediaType == StreamMediaType.Audio).IsSelected = false)));
-        Assert.Equal((300, 3 * Media.AudioRate / 10), DSEncoderTests.Counts(Transcode(avi, null, 2000000, 5000000)));
+        Assert.Equal((1000, 0), DSWrapperTests.Counts(Transcode(avi, e => e.SourceStreams.First(s => s.MediaType == StreamMediaType.Audio).IsSelected = false)));
+        Assert.Equal((300, 3 * Media.AudioRate / 10), DSWrapperTests.Counts(Transcode(avi, null, 2000000, 5000000)));
 
         Int32 events = 0;
         Byte[] stopped = Transcode(avi, e => e.ProgressChange += (s, a) => { if (++events == 3) e.StopEncode(); });

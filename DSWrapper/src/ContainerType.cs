@@ -28,7 +28,7 @@ namespace DSWrapper
         /// </summary>
         internal abstract unsafe _GUID* GetSubtype(_GUID* pGUID);
 
-        #region Static lead methods
+        #region Static factory methods
 
         /// <summary>
         /// Falls back to an HMC container tagged MPEG1 when the MPEG-2 components are absent. That
