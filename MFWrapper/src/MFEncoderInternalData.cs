@@ -3,19 +3,19 @@ namespace MFWrapper
     using System.Runtime.InteropServices;
 
     /// <summary>
-    /// Internal code: initialize Media Foundation TransCode object supported video and audio
+    /// The uncompressed video and audio formats that the source reader is asked for
     /// </summary>
     public unsafe partial class MFEncoder
     {
         #region Internal main parameters (e.g. video formats)
 
         /// <summary>
-        /// Types of video for opportunity of encoding
+        /// Video formats, in the order they are asked for
         /// </summary>
         private static _GUID*[] m_negotiateVideoFormats;
 
         /// <summary>
-        /// Types of audio for opportunity of encoding
+        /// Audio formats, in the order they are asked for
         /// </summary>
         private static _GUID*[] m_negotiateAudioFormats;
 
